@@ -1,0 +1,9 @@
+using MovieMaker.GAService.Models;
+
+namespace MovieMaker.GAService.ITF
+{
+    public interface IGAService
+    {
+        void RecordBehavior(BehaviorEvent behavior);
+    }
+}

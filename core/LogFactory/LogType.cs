@@ -1,0 +1,10 @@
+namespace MovieMaker.LogFactory
+{
+    public enum LogType
+    {
+        INF,
+        DBG,
+        ERR,
+        FTL
+    }
+}

@@ -1,0 +1,8 @@
+namespace MovieMaker.Models
+{
+    public enum MediaType
+    {
+        Videos,
+        Pictures
+    }
+}

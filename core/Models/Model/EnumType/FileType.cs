@@ -1,0 +1,7 @@
+namespace MovieMaker.Models.Model.EnumType
+{
+    public enum FileType
+    {
+        VIDEO
+    }
+}
