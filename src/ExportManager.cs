@@ -92,7 +92,7 @@ namespace MovieMaker.ExportService
             CommandModel cmdOpenEngine = _ipcContainer.BuildCommand(MovieCommand.START_CONSUMER, "", false);
             // The consumer start and stop commands wait up to 60 seconds for the engine's answer.
             bool isConsumerRunning = _ipcContainer.Send(ePort, cmdOpenEngine, 60 * 1000).ToBoolean();
-            _logger.Log(LogType.INF, $"export stop_consumer command {isConsumerRunning}", null);
+            _logger.Log(LogType.INF, $"export start_consumer command {isConsumerRunning}", null);
             return isConsumerRunning;
         }
 
