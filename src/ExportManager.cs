@@ -244,7 +244,7 @@ namespace MovieMaker.ExportService
                 {
                     // Cancellation is not an error to the user; it only results in result staying
                     // false, which deletes the partial file in finally.
-                    if (ex.GetType() != typeof(OperationCanceledException))
+                    if (!(ex is OperationCanceledException))
                     {
                         if (_exportErrorAction != null)
                         {
