@@ -175,14 +175,19 @@ namespace MovieMaker.ExportService
         }
 
         private CancellationTokenSource _tokenSource;
+        private readonly object _tokenSourceLock = new object();
         public void CancelExport()
         {
             // The cancel is recorded even when no export is running; cancelling only signals the
-            // token, and cleanup happens in ExportAsync's finally.
+            // token, and cleanup happens in ExportAsync's finally. The lock keeps that cleanup
+            // from disposing the source between the null check and Cancel.
             _gAService?.RecordBehavior(new ExportcanceledClick());
-            if (_tokenSource != null)
+            lock (_tokenSourceLock)
             {
-                _tokenSource.Cancel();
+                if (_tokenSource != null)
+                {
+                    _tokenSource.Cancel();
+                }
             }
         }
         private void ResetExport()
@@ -260,10 +265,13 @@ namespace MovieMaker.ExportService
                     // on failure and the completion callback fires last.
                     ResetExport();
                     _ipcContainer.Stop(_ePort);
-                    // _tokenSource is set inside try. If an exception occurs before that, this
-                    // line faces a null or stale source.
-                    _tokenSource.Dispose();
-                    _tokenSource = null;
+                    // _tokenSource is set inside try. If an exception occurs before that, the
+                    // Dispose below faces a null or stale source.
+                    lock (_tokenSourceLock)
+                    {
+                        _tokenSource.Dispose();
+                        _tokenSource = null;
+                    }
                     _isExporting = false;
                     if (!result)
                     {
