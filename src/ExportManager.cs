@@ -809,10 +809,10 @@ namespace MovieMaker.ExportService
                     }                    
                 }
             }
-            // Snapping example: 23.976 becomes 24, 29.97 and 50 become 25 (the default), 59.94
-            // becomes 30, and 120 becomes 60. A rate of 0 (no video clips) also falls to the
+            // Snapping example: 23.976 becomes 24, 29.97 becomes 25 (the default), 50 and 59.94
+            // become 30, and 120 becomes 60. A rate of 0 (no video clips) also falls to the
             // default.
-            if(frameRate >= 24 && frameRate < 25)
+            if(frameRate >= 23.976 && frameRate < 25)
             {
                 frameRate = 24;
             }
