@@ -357,15 +357,15 @@ namespace MovieMaker.ExportService
                     token.ThrowIfCancellationRequested();
                 }
                 int currentFrames = _ipcContainer.Send(_ePort, json, 60 * 1000).ToInt() + 1;
-                // Progress is floored to whole percent and never shown below 2. The reported frame
-                // is offset by one so that the last index equals the total. A total of 0 is
+                // Progress is floored to whole percent and shown between 2 and 100. The reported
+                // frame is offset by one so that the last index equals the total. A total of 0 is
                 // divided as 1 to avoid division by zero.
                 double percentage = Math.Floor(Convert.ToDouble(currentFrames) / (totalFrames == 0 ? 1 : totalFrames) * 100);
                 if (percentage < 2)
                 {
                     percentage = 2;
                 }
-                _percentage = percentage;
+                _percentage = Math.Min(percentage, 100);
                 // Overshooting the total is logged as an error and ends polling without reporting
                 // the out-of-range percentage to the UI.
                 if (currentFrames > totalFrames)
