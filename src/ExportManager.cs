@@ -89,19 +89,19 @@ namespace MovieMaker.ExportService
         }
         public bool StartConsumer(EPort ePort)
         {
-            CommandModel cmdOpenEngine = _ipcContainer.BuildCommand(MovieCommand.START_CONSUMER, "", false);
+            CommandModel cmdStartConsumer = _ipcContainer.BuildCommand(MovieCommand.START_CONSUMER, "", false);
             // The consumer start and stop commands wait up to 60 seconds for the engine's answer.
-            bool isConsumerRunning = _ipcContainer.Send(ePort, cmdOpenEngine, 60 * 1000).ToBoolean();
+            bool isConsumerRunning = _ipcContainer.Send(ePort, cmdStartConsumer, 60 * 1000).ToBoolean();
             _logger.Log(LogType.INF, $"export start_consumer command {isConsumerRunning}", null);
             return isConsumerRunning;
         }
 
         public bool StopConsumer(EPort ePort)
         {
-            CommandModel cmdOpenEngine = _ipcContainer.BuildCommand(MovieCommand.STOP_CONSUMER, "", false);
-            bool isConsumerRunning = _ipcContainer.Send(ePort, cmdOpenEngine, 60 * 1000).ToBoolean();
-            _logger.Log(LogType.INF, $"export stop_consumer command {isConsumerRunning}", null);
-            return isConsumerRunning;
+            CommandModel cmdStopConsumer = _ipcContainer.BuildCommand(MovieCommand.STOP_CONSUMER, "", false);
+            bool isConsumerStopped = _ipcContainer.Send(ePort, cmdStopConsumer, 60 * 1000).ToBoolean();
+            _logger.Log(LogType.INF, $"export stop_consumer command {isConsumerStopped}", null);
+            return isConsumerStopped;
         }
         public void SetExportEvent(Action<bool> exportComplete, Action<string> exportErrorAction,
             Action<double> exportPercentageAction, Action<string> exportTakeTimeAction)
@@ -204,8 +204,8 @@ namespace MovieMaker.ExportService
             var resolution = exportConfigSelect?.Resolutions.FirstOrDefault(t => t.value == platFormTypeItem.Resolution);
             // The quality whose bit rate range includes the chosen bit rate wins; a null result
             // means no matching decoder, resolution or range.
-            var select = resolution?.Qualities.FirstOrDefault(t => t.GetMaxBitRate() >= videoDecoderItem.BitRate && t.GetMinBitRate() <= videoDecoderItem.BitRate);
-            return select?.Name;
+            var quality = resolution?.Qualities.FirstOrDefault(t => t.GetMaxBitRate() >= videoDecoderItem.BitRate && t.GetMinBitRate() <= videoDecoderItem.BitRate);
+            return quality?.Name;
         }
 
         public async Task ExportAsync(string savePath, ExportConfigPlatformType platformType, TypeItem platFormTypeItem,
@@ -336,7 +336,7 @@ namespace MovieMaker.ExportService
                 {
                     token.ThrowIfCancellationRequested();
                 }
-                NotifyExportRercentage(frames, token);
+                NotifyExportPercentage(frames, token);
 
                 if (token.IsCancellationRequested)
                 {
@@ -345,18 +345,18 @@ namespace MovieMaker.ExportService
                 return true;
             }, token);
         }
-        private void NotifyExportRercentage(int totalFrames, CancellationToken token)
+        private void NotifyExportPercentage(int totalFrames, CancellationToken token)
         {
             bool isRun = true;
-            CommandModel json = _ipcContainer.BuildCommand(MovieCommand.GET_EXPORT_FRAME, null, false);
-            json.RecodeCommand = false;
+            CommandModel cmdGetExportFrame = _ipcContainer.BuildCommand(MovieCommand.GET_EXPORT_FRAME, null, false);
+            cmdGetExportFrame.RecodeCommand = false;
             while (isRun)
             {
                 if (token.IsCancellationRequested)
                 {
                     token.ThrowIfCancellationRequested();
                 }
-                int currentFrames = _ipcContainer.Send(_ePort, json, 60 * 1000).ToInt() + 1;
+                int currentFrames = _ipcContainer.Send(_ePort, cmdGetExportFrame, 60 * 1000).ToInt() + 1;
                 // Progress is floored to whole percent and shown between 2 and 100. The reported
                 // frame is offset by one so that the last index equals the total. A total of 0 is
                 // divided as 1 to avoid division by zero.
@@ -406,8 +406,8 @@ namespace MovieMaker.ExportService
         /// </summary>
         private bool IsExportStop(CancellationToken token)
         {
-            CommandModel json = _ipcContainer.BuildCommand(MovieCommand.GET_EXPORT_STOP, null, false);
-            bool yesN = false;
+            CommandModel cmdGetExportStop = _ipcContainer.BuildCommand(MovieCommand.GET_EXPORT_STOP, null, false);
+            bool isStopped = false;
             for (int i = 0; i < 300; i++)
             {
                 if (token.IsCancellationRequested)
@@ -418,9 +418,9 @@ namespace MovieMaker.ExportService
                 // the send is still blocked.
                 Task.Run(() =>
                 {
-                    yesN = _ipcContainer.Send(_ePort, json, 60 * 1000).ToBoolean();
+                    isStopped = _ipcContainer.Send(_ePort, cmdGetExportStop, 60 * 1000).ToBoolean();
                 }, token).Wait(token);
-                if (yesN)
+                if (isStopped)
                 {
                     break;
                 }
@@ -430,7 +430,7 @@ namespace MovieMaker.ExportService
                 }
             }
 
-            return yesN;
+            return isStopped;
         }
         private int GetExportTotalFrames()
         {
@@ -480,10 +480,10 @@ namespace MovieMaker.ExportService
             {
                 token.ThrowIfCancellationRequested();
             }
-            cmdOpen = _ipcContainer.BuildCommand(MovieCommand.EXPORT_MOVIE, exportContent, true);
+            CommandModel cmdExport = _ipcContainer.BuildCommand(MovieCommand.EXPORT_MOVIE, exportContent, true);
             // EXPORT_MOVIE gets a five-minute timeout instead of the usual 60 seconds.
-            result = _ipcContainer.Send(_ePort, cmdOpen, Convert.ToInt32(TimeSpan.FromMinutes(5).TotalMilliseconds)).ToBoolean();
-            _logger.Log(LogType.DBG, string.Format("export movie {0} : {1}", result ? "success" : "fail", cmdOpen), null);
+            result = _ipcContainer.Send(_ePort, cmdExport, Convert.ToInt32(TimeSpan.FromMinutes(5).TotalMilliseconds)).ToBoolean();
+            _logger.Log(LogType.DBG, string.Format("export movie {0} : {1}", result ? "success" : "fail", cmdExport), null);
             if (!result)
             {
                 if (_exportErrorAction != null)
@@ -555,10 +555,10 @@ namespace MovieMaker.ExportService
             // This refreshes _exportConfig only if the ratio changed; with a null
             // _CurrentExportRatio the Equals call throws NullReferenceException.
             ExportConfig(_CurrentExportRatio);
-            string qulityLevel = GetVideoQuality(platformType, platFormTypeItem, videoDecoderItem);
+            string qualityLevel = GetVideoQuality(platformType, platFormTypeItem, videoDecoderItem);
             ExportMovieContent exportContent = new ExportMovieContent { Audio = null };
             exportContent.FileName = savePath;
-            exportContent.QulityLevel = qulityLevel;
+            exportContent.QulityLevel = qualityLevel;
             if (audioDecoder != null)
             {
                 // First() throws on a decoder with no levels, and FirstOrDefault(...).Channel
@@ -632,15 +632,15 @@ namespace MovieMaker.ExportService
                 var exportConfigSelect = _exportConfig.VideoDecoders.Where(t => t.Name == item.Key || t.DecodeAccelName == item.Key).ToList();
                 if (exportConfigSelect != null && exportConfigSelect.Count > 0)
                 {
-                    foreach (var exportConfig in exportConfigSelect)
+                    foreach (var videoDecoder in exportConfigSelect)
                     {
                         List<VideoDecoderResolution> selectResolutions = new List<VideoDecoderResolution>();
                         foreach (var typeItem in item)
                         {
-                            var resolution = exportConfig.Resolutions.FirstOrDefault(t => t.value == typeItem.Resolution);
+                            var resolution = videoDecoder.Resolutions.FirstOrDefault(t => t.value == typeItem.Resolution);
                             if (resolution != null && !selectResolutions.Any(t => t.value == resolution.value))
                             {
-                                if (exportConfig.IsHWDecode || !resolution.IsOnlyHardExport)
+                                if (videoDecoder.IsHWDecode || !resolution.IsOnlyHardExport)
                                 {
                                     selectResolutions.Add(resolution);
                                 }
@@ -649,11 +649,11 @@ namespace MovieMaker.ExportService
                         var videoDecoderItem = new ExportConfigVideoDecoder
                         {
 
-                            DecodeAccelName = exportConfig.DecodeAccelName,
-                            IsHWDecode = exportConfig.IsHWDecode,
-                            Name = exportConfig.Name,
+                            DecodeAccelName = videoDecoder.DecodeAccelName,
+                            IsHWDecode = videoDecoder.IsHWDecode,
+                            Name = videoDecoder.Name,
                             Resolutions = selectResolutions,
-                            IsDefault = exportConfig.IsDefault,
+                            IsDefault = videoDecoder.IsDefault,
                         };
                         if (!result.Any(t => t.Name == videoDecoderItem.Name))
                         {
@@ -766,20 +766,20 @@ namespace MovieMaker.ExportService
 
             Dictionary<string, double> fileFrameRate = new Dictionary<string, double>();
             double frameRate = 0;
-            foreach (var log in operationLog._videos)
+            foreach (var video in operationLog._videos)
             {
-                if (log.RawModel.Category == MovieMaker.Models.MediaType.Videos)
+                if (video.RawModel.Category == MovieMaker.Models.MediaType.Videos)
                 {
                     double tempFrameRate = 0;
                     // Rates are cached per preview path so that a file used by several clips is
                     // probed only once.
-                    if(!fileFrameRate.TryGetValue(log.RawModel.PreviewPath, out tempFrameRate))
+                    if(!fileFrameRate.TryGetValue(video.RawModel.PreviewPath, out tempFrameRate))
                     {
                         // A stored rate of 0 means unknown, so the engine is queried for the media
                         // info; a failed query falls back to the default.
-                        if(log.RawModel.FrameRate == 0)
+                        if(video.RawModel.FrameRate == 0)
                         {
-                            var properties = GetVideoProperties(log.RawModel.PreviewPath);
+                            var properties = GetVideoProperties(video.RawModel.PreviewPath);
                             if (properties != null)
                             {
                                 tempFrameRate = properties.Video.FrameRate;
@@ -791,9 +791,9 @@ namespace MovieMaker.ExportService
                         }
                         else
                         {
-                            tempFrameRate = log.RawModel.FrameRate;
+                            tempFrameRate = video.RawModel.FrameRate;
                         }
-                        fileFrameRate[log.RawModel.PreviewPath] = tempFrameRate;
+                        fileFrameRate[video.RawModel.PreviewPath] = tempFrameRate;
                     }
                     // The first clip sets the candidate rate; any clip with a different rate
                     // switches to the default and stops the scan, so a mixed project always
@@ -914,15 +914,15 @@ namespace MovieMaker.ExportService
         {
             try
             {
-                CommandModel json = null;
+                CommandModel cmdGetMediaInfo = null;
                 Models.JsonModels.Property property = new Property
                 {
                     FileName = filePath,
                     FileType = FileType.VIDEO.ToString()
                 };
-                json = _ipcContainer.BuildCommand(MovieCommand.GET_MATERIAL_MEDIAINFO, property, false);
+                cmdGetMediaInfo = _ipcContainer.BuildCommand(MovieCommand.GET_MATERIAL_MEDIAINFO, property, false);
                 // Media info is queried on the advance port, not the export port.
-                string propertyJson = _ipcContainer.Send(EPort.PORT_ADVANCE, json, 60 * 1000);
+                string propertyJson = _ipcContainer.Send(EPort.PORT_ADVANCE, cmdGetMediaInfo, 60 * 1000);
                 if (string.IsNullOrEmpty(propertyJson))
                 {
                     return null;
