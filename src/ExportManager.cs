@@ -61,7 +61,7 @@ namespace MovieMaker.ExportService
         private string GetExportConfig(AspectRatioModel aspectRatio)
         {
             string exportConfigFile =
-                Path.Combine(Common.Utls.PathUtils.AppPath, string.Format(@"Configs\Export\ExportConfig{0}.xml", $"{aspectRatio.RatioX}_{aspectRatio.RatioY}"));
+                Path.Combine(PathUtils.AppPath, string.Format(@"Configs\Export\ExportConfig{0}.xml", $"{aspectRatio.RatioX}_{aspectRatio.RatioY}"));
             return exportConfigFile;
         }
         private EPort _ePort = EPort.PORT_EXPORT;
@@ -233,12 +233,11 @@ namespace MovieMaker.ExportService
                     {
                         // exportSize is the caller's estimate, normally from CalcExportSize, and
                         // is logged as megabytes with an "M" suffix.
-                        double megabytes = exportSize;                        
                         _userOperateData.GeneralOperate("Export", "FormatType:" + platformType.Name
                             + ";ExportName:" + exportName
                             + ";ExportFullName:" + savePath
                             + ";ExportResolution:" + platFormTypeItem.Resolution
-                            + ";ExportSize:" + megabytes
+                            + ";ExportSize:" + exportSize
                             + "M;ExportDuration:" + exportDuration
                             + ";ExportFrameRate:" + platFormTypeItem.FameRate, false);
 
@@ -529,7 +528,7 @@ namespace MovieMaker.ExportService
                     // forced to 25.
                     if (!_mltXmlConverter.ConverterFrameRate(_mltXMLFile, exportContent.Video))
                     {
-                        exportContent.Video.FrameRate = 25.ToString();
+                        exportContent.Video.FrameRate = DefaultRate.ToString();
                     }
                 }
             }
@@ -588,7 +587,7 @@ namespace MovieMaker.ExportService
             {
                 // Non-video (still image) exports always use 25 fps, which overrides the platform
                 // rate set above.
-                exportContent.Video.FrameRate = isVideo ? platFormTypeItem.FameRate : 25.ToString();
+                exportContent.Video.FrameRate = isVideo ? platFormTypeItem.FameRate : DefaultRate.ToString();
             }
             return exportContent;
         }
@@ -612,8 +611,8 @@ namespace MovieMaker.ExportService
             // default bit rate counts as 0.
             var audioLevel = audioDecoder?.Levels.FirstOrDefault(t => t.Name == defaultAudioDecoderLevel);
             var audBitRate = audioLevel?.Bitrates.FirstOrDefault(t => t.IsDefault);
-            double vidSize = vidBitRate == null ? 0 : Convert.ToDouble(vidBitRate?.BitRate);
-            double audSize = audBitRate == null ? 0 : Convert.ToDouble(audBitRate?.BitRate);
+            double vidSize = vidBitRate == null ? 0 : vidBitRate.BitRate;
+            double audSize = audBitRate == null ? 0 : audBitRate.BitRate;
             // Bit rates and duration combine as (video + audio) * seconds / 8 / 1024, rounded to
             // two places; if the configured bit rates are in kbps the result is megabytes.
             // Example: 4000 + 128 over 60 seconds gives 4128 * 60 / 8 / 1024 = 30.23.
@@ -768,7 +767,7 @@ namespace MovieMaker.ExportService
             double frameRate = 0;
             foreach (var video in operationLog._videos)
             {
-                if (video.RawModel.Category == MovieMaker.Models.MediaType.Videos)
+                if (video.RawModel.Category == MediaType.Videos)
                 {
                     double tempFrameRate = 0;
                     // Rates are cached per preview path so that a file used by several clips is
@@ -856,7 +855,7 @@ namespace MovieMaker.ExportService
             {
                 // A video frame is grabbed into a new uniquely named jpg; if no file appears, it
                 // falls back to copying the original image, which is empty for non-pictures.
-                string thumFile = Path.Combine(MovieMaker.Common.Utls.PathUtils.ThumbCachePath, Guid.NewGuid().ToString("n") + ".jpg");
+                string thumFile = Path.Combine(PathUtils.ThumbCachePath, Guid.NewGuid().ToString("n") + ".jpg");
                 try
                 {
                     _fileOpration.GetCurrentPicture(sourceFile, thumFile, 1, material.Width, material.Height);
@@ -878,7 +877,7 @@ namespace MovieMaker.ExportService
             {
                 if (File.Exists(imageFile))
                 {
-                    string newFile = Path.Combine(MovieMaker.Common.Utls.PathUtils.ThumbCachePath, Guid.NewGuid().ToString("n") + Path.GetExtension(imageFile));
+                    string newFile = Path.Combine(PathUtils.ThumbCachePath, Guid.NewGuid().ToString("n") + Path.GetExtension(imageFile));
                     File.Copy(imageFile, newFile);
                     imageFile = newFile;
                 }
@@ -914,13 +913,12 @@ namespace MovieMaker.ExportService
         {
             try
             {
-                CommandModel cmdGetMediaInfo = null;
-                Models.JsonModels.Property property = new Property
+                Property property = new Property
                 {
                     FileName = filePath,
                     FileType = FileType.VIDEO.ToString()
                 };
-                cmdGetMediaInfo = _ipcContainer.BuildCommand(MovieCommand.GET_MATERIAL_MEDIAINFO, property, false);
+                CommandModel cmdGetMediaInfo = _ipcContainer.BuildCommand(MovieCommand.GET_MATERIAL_MEDIAINFO, property, false);
                 // Media info is queried on the advance port, not the export port.
                 string propertyJson = _ipcContainer.Send(EPort.PORT_ADVANCE, cmdGetMediaInfo, 60 * 1000);
                 if (string.IsNullOrEmpty(propertyJson))
