@@ -52,13 +52,13 @@ namespace MovieMaker.ExportService
             if (_CurrentExportRatio == null || !aspectRatio.Equals(_CurrentExportRatio))
             {
                 _CurrentExportRatio = aspectRatio;
-                string exportConfigFile = GetExportConfig(aspectRatio);
+                string exportConfigFile = GetExportConfigFile(aspectRatio);
                 _exportConfig = GetExportConfig(exportConfigFile, aspectRatio);
             }
             return _exportConfig;
         }
 
-        private string GetExportConfig(AspectRatioModel aspectRatio)
+        private string GetExportConfigFile(AspectRatioModel aspectRatio)
         {
             string exportConfigFile =
                 Path.Combine(PathUtils.AppPath, string.Format(@"Configs\Export\ExportConfig{0}.xml", $"{aspectRatio.RatioX}_{aspectRatio.RatioY}"));
